@@ -33,7 +33,7 @@ namespace Street_Fighter_MOD_TOOL
                 fs.Seek(16, SeekOrigin.Begin);
                 DeflateStream zlib = new DeflateStream(fs, CompressionMode.Decompress);
                 byte[] data = new byte[lenthData];
-                zlib.Read(data, 0, lenthData);
+                zlib.ReadExactly(data, 0, lenthData);
                 zlib.Close();
                 fs.Close();
 
