@@ -47,6 +47,7 @@ namespace Street_Fighter_MOD_TOOL
                     temp.Add(b);
                     b = rd.ReadByte();
                 }
+                string name = Asc.GetString(temp.ToArray());
 
                 //部件内的EMG，地址从部件头算起，0为空
                 rd.BaseStream.Seek(GroupAddrs[i], SeekOrigin.Begin);
@@ -58,7 +59,7 @@ namespace Street_Fighter_MOD_TOOL
                     if (x != 0)
                     {
                         addrs.Add(GroupAddrs[i] + x);
-                        names.Add(Asc.GetString(temp.ToArray()));
+                        names.Add(name);
                     }
                 }
             }
