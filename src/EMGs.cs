@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace Street_Fighter_MOD_TOOL
 {
@@ -118,19 +119,19 @@ namespace Street_Fighter_MOD_TOOL
                 vtt2[i].y = read.ReadSingle();
                 vtt2[i].z = read.ReadSingle();
                 read.BaseStream.Seek(kSize - 44, SeekOrigin.Current);
-                saveFiles.WriteLine("v {0} {1} {2} ", vt[i].x, vt[i].y, vt[i].z);
+                saveFiles.WriteLine(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2} ", vt[i].x, vt[i].y, vt[i].z));
             }
 
             saveFiles.WriteLine("\t");
             for (int i = 0; i < len; i++)
             {
-                saveFiles.WriteLine("vt {0} {1} ", vtt[i].x, vtt[i].y);
+                saveFiles.WriteLine(string.Format(CultureInfo.InvariantCulture, "vt {0} {1} ", vtt[i].x, vtt[i].y));
             }
             saveFiles.WriteLine("\t");
 
             for (int i = 0; i < len; i++)
             {
-                saveFiles.WriteLine("vn {0} {1} {2} ", vn[i].x, vn[i].y, vn[i].z);
+                saveFiles.WriteLine(string.Format(CultureInfo.InvariantCulture, "vn {0} {1} {2} ", vn[i].x, vn[i].y, vn[i].z));
             }
             saveFiles.WriteLine("\t");
 
@@ -147,8 +148,8 @@ namespace Street_Fighter_MOD_TOOL
                     fArr[2] = read.ReadUInt16();
                     if ((fArr[0] != fArr[1]) && (fArr[0] != fArr[2]) && (fArr[1] != fArr[2]))
                     {
-                        face[x].id1 = (ushort)(fArr[0] + 1);
-                        face[x].id2 = (ushort)(fArr[1] + 1);
+                        face[x].id1 = (ushort)(fArr[j % 2] + 1);//三角带奇数位的三角形交换前两点，保持朝向一致
+                        face[x].id2 = (ushort)(fArr[1 - j % 2] + 1);
                         face[x].id3 = (ushort)(fArr[2] + 1);
                         x++;
                     }
@@ -183,7 +184,7 @@ namespace Street_Fighter_MOD_TOOL
         {
             MemoryStream OUTMEM = new MemoryStream();//输出缓存
 
-            StreamReader objData = new StreamReader(File.OpenRead(infname));
+            using StreamReader objData = new StreamReader(File.OpenRead(infname));
             BinaryWriter outf = new BinaryWriter(OUTMEM);
             
             CV3[] vt = new CV3[len]; //顶点Vertex
@@ -206,15 +207,15 @@ namespace Street_Fighter_MOD_TOOL
                         k++;
                     if (Filp)
                     {
-                        vt[v_read].x = -Convert.ToSingle(initial[k + 1]);
-                        vt[v_read].z = Convert.ToSingle(initial[k + 2]);
-                        vt[v_read].y = Convert.ToSingle(initial[k + 3]);
+                        vt[v_read].x = -Convert.ToSingle(initial[k + 1], CultureInfo.InvariantCulture);
+                        vt[v_read].z = Convert.ToSingle(initial[k + 2], CultureInfo.InvariantCulture);
+                        vt[v_read].y = Convert.ToSingle(initial[k + 3], CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        vt[v_read].x = Convert.ToSingle(initial[k + 1]);
-                        vt[v_read].y = Convert.ToSingle(initial[k + 2]);
-                        vt[v_read].z = Convert.ToSingle(initial[k + 3]);
+                        vt[v_read].x = Convert.ToSingle(initial[k + 1], CultureInfo.InvariantCulture);
+                        vt[v_read].y = Convert.ToSingle(initial[k + 2], CultureInfo.InvariantCulture);
+                        vt[v_read].z = Convert.ToSingle(initial[k + 3], CultureInfo.InvariantCulture);
                     }
                     v_read++;
                 }
@@ -228,8 +229,8 @@ namespace Street_Fighter_MOD_TOOL
                     if (initial[k + 1] == "")
                         k++;
 
-                    vtt[vtt_read].x = Convert.ToSingle(initial[k + 1]);
-                    vtt[vtt_read].y = -Convert.ToSingle(initial[k + 2]);
+                    vtt[vtt_read].x = Convert.ToSingle(initial[k + 1], CultureInfo.InvariantCulture);
+                    vtt[vtt_read].y = -Convert.ToSingle(initial[k + 2], CultureInfo.InvariantCulture);
                     vtt_read++;
                 }
 

@@ -10,7 +10,7 @@ namespace Street_Fighter_MOD_TOOL
         private byte[] EMMbuf2;
         public EMZ(string fname)
         {
-            BinaryReader rd = new BinaryReader(File.OpenRead(fname));
+            using BinaryReader rd = new BinaryReader(File.OpenRead(fname));
             int lenthHead = rd.ReadInt32();
             rd.ReadInt32();
             int lenthData = rd.ReadInt32();
@@ -29,9 +29,9 @@ namespace Street_Fighter_MOD_TOOL
                 
                 
                  //取出压缩数据
-                FileStream fs = new FileStream(fname, FileMode.Open);
+                using FileStream fs = new FileStream(fname, FileMode.Open);
                 fs.Seek(16, SeekOrigin.Begin);
-                DeflateStream zlib = new DeflateStream(fs, CompressionMode.Decompress);
+                using DeflateStream zlib = new DeflateStream(fs, CompressionMode.Decompress);
                 byte[] data = new byte[lenthData];
                 zlib.ReadExactly(data, 0, lenthData);
                 zlib.Close();

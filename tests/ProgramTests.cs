@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -32,6 +33,21 @@ namespace Street_Fighter_MOD_TOOL
                 Console.SetOut(old);
             }
             return sw.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        //小数点为逗号的区域设置下运行，OBJ中的数字仍应为点
+        static void InGerman(Action a)
+        {
+            CultureInfo old = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                a();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = old;
+            }
         }
 
         [Fact]
@@ -98,16 +114,16 @@ namespace Street_Fighter_MOD_TOOL
         }
 
         [Fact]
-        public void SaveObj_WritesBodyVerticesAndFaces()
+        public void SaveObj_WritesBodyVerticesAndFaces_StripWindingAndDecimalPoint()
         {
-            Run("saveobj", Emz, "0", "0", T("body.obj"));
+            InGerman(() => Run("saveobj", Emz, "0", "0", T("body.obj")));
             Assert.Equal(new[]
             {
                 "v 1.5 2 -3.25 ", "v 4 5.5 6 ", "v -1 0.125 2 ", "v 7 -8 9.5 ", "\t",
                 "vt 0 -0.25 ", "vt 0.5 -0.75 ", "vt 1 -0.5 ", "vt 0.25 -1 ", "\t",
                 "vn 0 1 0 ", "vn 0 0 1 ", "vn 1 0 0 ", "vn 0 1 0 ", "\t",
-                "g 0skin", "f 3/3/3 2/2/2 1/1/1 ", "f 4/4/4 3/3/3 2/2/2 ", "# 2个面", " ",
-                "g 1cloth", "f 4/4/4 3/3/3 2/2/2 ", "# 1个面", " ",
+                "g 0skin", "f 3/3/3 2/2/2 1/1/1 ", "f 4/4/4 2/2/2 3/3/3 ", "# 2个面", " ",
+                "g 1cloth", "f 4/4/4 2/2/2 3/3/3 ", "# 1个面", " ",
             }, File.ReadAllLines(T("body.obj")));
         }
 
@@ -119,7 +135,7 @@ namespace Street_Fighter_MOD_TOOL
             obj[1] = "v 4 5.5 7.25 ";
             File.WriteAllLines(T("edit.obj"), obj);
 
-            Run("loadobj", Emz, "0", "0", T("edit.obj"), T("out.emb"));
+            InGerman(() => Run("loadobj", Emz, "0", "0", T("edit.obj"), T("out.emb")));
             Run("saveobj", T("out.emb"), "0", "0", T("back.obj"));
 
             Assert.Equal(obj, File.ReadAllLines(T("back.obj")));
