@@ -11,7 +11,7 @@ namespace Street_Fighter_MOD_TOOL
         public EMZ(string fname)
         {
             using BinaryReader rd = new BinaryReader(File.OpenRead(fname));
-            int lenthHead = rd.ReadInt32();
+            int magic = rd.ReadInt32();//文件标识 #EMB 或 #EMZ
             rd.ReadInt32();
             int lenthData = rd.ReadInt32();
 
@@ -20,11 +20,11 @@ namespace Street_Fighter_MOD_TOOL
             temp = rd.ReadBytes((int)rd.BaseStream.Length);
             rd.Close();
 
-            if (lenthHead == 0x424D4523)
+            if (magic == 0x424D4523)
             {
                 Emb = new EMB(temp);
             }
-            else if (lenthHead == 0x5A4D4523)
+            else if (magic == 0x5A4D4523)
             {
                 
                 
