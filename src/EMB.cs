@@ -10,10 +10,10 @@ namespace Street_Fighter_MOD_TOOL
         private EMB Emb;
         private EMM Emm;
         private MemoryStream EMBs;//源EMB缓存
-        const int tEMB = 0x00;
-        const int tEMM = 0x01;
-        const int tEMO = 0x02;
-        const int tDDS = 0x03;
+        public const int tEMB = 0x00;
+        public const int tEMM = 0x01;
+        public const int tEMO = 0x02;
+        public const int tDDS = 0x03;
         const int tEMG = 0x04;
         const int tMAT = 0x05;
         const int tOTH = 0x4D;

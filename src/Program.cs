@@ -69,14 +69,14 @@ namespace Street_Fighter_MOD_TOOL
             return 0;
         }
 
-        static string TypeName(int type)//EMB.cs中的tEMB, tEMM, tEMO, tDDS, tOTH
+        static string TypeName(int type)
         {
             switch (type)
             {
-                case 0x00: return "EMB";
-                case 0x01: return "EMM";
-                case 0x02: return "EMO";
-                case 0x03: return "DDS";
+                case EMB.tEMB: return "EMB";
+                case EMB.tEMM: return "EMM";
+                case EMB.tEMO: return "EMO";
+                case EMB.tDDS: return "DDS";
                 default: return "Other";
             }
         }
@@ -88,14 +88,14 @@ namespace Street_Fighter_MOD_TOOL
             for (int i = 0; i < names.Length; i++)
             {
                 Console.WriteLine("{0} {1} {2}", i, TypeName(types[i]), names[i]);
-                if (types[i] == 0x00)//EMB的子文件，贴图附带尺寸
+                if (types[i] == EMB.tEMB)//EMB的子文件，贴图附带尺寸
                 {
                     string[] subNames = Emz.BackNameOfEMB(i);
                     int[] subTypes = Emz.BackTypeOfEMB(i);
                     for (int j = 0; j < subNames.Length; j++)
                     {
                         string line = string.Format("  {0} {1} {2}", j, TypeName(subTypes[j]), subNames[j]);
-                        if (subTypes[j] == 0x03)
+                        if (subTypes[j] == EMB.tDDS)
                         {
                             byte[] dds = Emz.GetDDSBuff(j, i);
                             line += string.Format(" {0}x{1}", BitConverter.ToInt32(dds, 16), BitConverter.ToInt32(dds, 12));
@@ -103,9 +103,9 @@ namespace Street_Fighter_MOD_TOOL
                         Console.WriteLine(line);
                     }
                 }
-                else if (types[i] == 0x01 || types[i] == 0x02)//EMM的材质，EMO的部件
+                else if (types[i] == EMB.tEMM || types[i] == EMB.tEMO)//EMM的材质，EMO的部件
                 {
-                    string[] subNames = types[i] == 0x01 ? Emz.BackNameOfEMM(i) : Emz.BackNameOfEMO(i);
+                    string[] subNames = types[i] == EMB.tEMM ? Emz.BackNameOfEMM(i) : Emz.BackNameOfEMO(i);
                     for (int j = 0; j < subNames.Length; j++)
                     {
                         Console.WriteLine("  {0} {1}", j, subNames[j]);
